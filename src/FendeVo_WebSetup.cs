@@ -38,6 +38,8 @@ namespace FendeVo.WebSetup
     // -------------------------------------------------------------------------
     // Localized failure while fetching/downloading/verifying
     // -------------------------------------------------------------------------
+    public enum FailureKind { Network, NoRelease, Signature, Disk, Launch }
+
     public sealed class SetupFailure : Exception
     {
         public FailureKind Kind { get; }
@@ -583,6 +585,145 @@ namespace FendeVo.WebSetup
         }
     }
 
+    // -------------------------------------------------------------------------
+    // SetupWindow: RunSilent's steps with progress, Cancel, Retry and a download link
+    // -------------------------------------------------------------------------
+    public sealed class SetupWindow : Form
+    {
+        readonly Func<string> _setupArguments;
+        readonly Label _status = new Label { Location = new Point(12, 12), Size = new Size(410, 64) };
+        readonly ProgressBar _bar = new ProgressBar { Location = new Point(12, 82), Size = new Size(410, 20) };
+        readonly Button _button = new Button { Location = new Point(347, 114), Size = new Size(75, 25) };
+        readonly LinkLabel _link = new LinkLabel { Location = new Point(12, 119), Size = new Size(325, 20) };
+        string _linkUrl;
+        // Set while work runs; the button then cancels it, and otherwise retries
+        CancellationTokenSource _cts;
+
+        public int ExitCode { get; private set; }
+
+        public SetupWindow(Func<string> setupArguments)
+        {
+            _setupArguments = setupArguments;
+            Text = "FendeVo";
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = MinimizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(434, 151);
+            Controls.AddRange(new Control[] { _status, _bar, _button, _link });
+            _button.Click += (s, e) => { if (_cts != null) _cts.Cancel(); else Start(); };
+            _link.LinkClicked += (s, e) => Engine.OpenUrl(_linkUrl);
+            // Closing by the title bar while work runs cancels it; the work then closes the window
+            FormClosing += (s, e) => { if (_cts != null) { e.Cancel = true; _cts.Cancel(); } };
+            Shown += (s, e) => Start();
+        }
+
+        void Start()
+        {
+            _cts = new CancellationTokenSource();
+            CancellationToken ct = _cts.Token;
+            _bar.Value = 0;
+            _button.Text = Program.T("Hủy", "Cancel");
+            _link.Text = _linkUrl = Engine.Website;
+            new Thread(() => Work(ct)) { IsBackground = true }.Start();
+        }
+
+        // The same steps in the same order as Program.RunSilent, on a background thread
+        void Work(CancellationToken ct)
+        {
+            string dir = null;
+            Action done;
+            try
+            {
+                Status(Program.T("Đang kiểm tra phiên bản mới...", "Checking for the latest version..."));
+                ReleaseInfo rel = Engine.FetchLatest(ct);
+                dir = Engine.CreateWorkFolder();
+                string downloading = Program.T("Đang tải FendeVo " + rel.Version, "Downloading FendeVo " + rel.Version);
+                Status(downloading + "...");
+                string file = Engine.Download(rel, dir, (got, total) => Ui(() =>
+                {
+                    _bar.Value = (int)Math.Min(100, got * 100 / total);
+                    _status.Text = downloading + ": " + string.Format(Program.T("{0:0.0} trên {1:0.0} MB", "{0:0.0} of {1:0.0} MB"),
+                        got / 1048576.0, total / 1048576.0);
+                }), ct);
+                Status(Program.T("Đang kiểm tra tệp cài đặt...", "Verifying the installer..."));
+                Process p;
+                using (Engine.VerifyAndLock(file, rel, ct))
+                {
+                    Status(Program.T("Đang cài đặt FendeVo " + rel.Version + "...", "Installing FendeVo " + rel.Version + "..."));
+                    p = Engine.StartSetup(file, _setupArguments());
+                }
+                Ui(Hide);
+                p.WaitForExit();
+                Engine.Log("install of " + rel.Version + " finished with code " + p.ExitCode);
+                int code = p.ExitCode != 0 ? 1 : 0;
+                done = () => Finish(code);
+            }
+            catch (OperationCanceledException)
+            {
+                Engine.Log("install cancelled");
+                done = () => Finish(2);
+            }
+            catch (SetupFailure ex)
+            {
+                Engine.Log("install failed (" + ex.Kind + "): " + ex.Message);
+                done = () => Fail(Explain(ex.Kind), ex.Message, Program.ExitCodeFor(ex.Kind));
+            }
+            catch (Exception ex)
+            {
+                Engine.Log("install failed: " + ex);
+                done = () => Fail(Program.T("Không thể cài đặt FendeVo.", "FendeVo could not be installed."), ex.Message, 6);
+            }
+            finally { Engine.Cleanup(dir); }
+            Ui(done);
+        }
+
+        static string Explain(FailureKind kind)
+        {
+            switch (kind)
+            {
+                case FailureKind.Network:
+                    return Program.T("Không kết nối được máy chủ cập nhật. Hãy kiểm tra kết nối mạng.",
+                                     "The update server cannot be reached. Check your connection.");
+                case FailureKind.NoRelease:
+                    return Program.T("Hiện chưa có bản phát hành nào.", "No release is available right now.");
+                case FailureKind.Signature:
+                    return Program.T("Tệp tải về không vượt qua bước kiểm tra và đã bị xóa.",
+                                     "The download failed verification and was deleted.");
+                case FailureKind.Disk:
+                    return Program.T("Không ghi được tệp tải về; có thể ổ đĩa đã đầy.",
+                                     "The download cannot be written; the disk may be full.");
+                default:
+                    return Program.T("Không khởi động được trình cài đặt.", "The installer could not be started.");
+            }
+        }
+
+        void Finish(int code)
+        {
+            _cts = null;
+            ExitCode = code;
+            Close();
+        }
+
+        void Fail(string sentence, string detail, int code)
+        {
+            _cts = null;
+            ExitCode = code;
+            _status.Text = sentence + "\n" + detail;
+            _button.Text = Program.T("Thử lại", "Retry");
+            _link.Text = Program.T("Tải về thủ công: ", "Download by hand: ") + Engine.PageUrl;
+            _linkUrl = Engine.PageUrl;
+        }
+
+        void Status(string text) { Ui(() => _status.Text = text); }
+
+        // Runs on the UI thread, and not at all once the window is disposed
+        void Ui(Action a)
+        {
+            try { BeginInvoke((Action)(() => { if (!IsDisposed) a(); })); }
+            catch (InvalidOperationException) { }
+        }
+    }
+
     static class Program
     {
         // -------------------------------------------------------------------------
@@ -711,9 +852,7 @@ namespace FendeVo.WebSetup
             catch (SetupFailure ex)
             {
                 Engine.Log("silent install failed (" + ex.Kind + "): " + ex.Message);
-                // 4=network, 5=signature, 6=disk/launch (distinct so automation can tell the causes apart)
-                return ex.Kind == FailureKind.Network || ex.Kind == FailureKind.NoRelease ? 4 :
-                       ex.Kind == FailureKind.Signature ? 5 : 6;
+                return ExitCodeFor(ex.Kind);
             }
             catch (Exception ex)
             {
@@ -721,6 +860,13 @@ namespace FendeVo.WebSetup
                 return 6;
             }
             finally { Engine.Cleanup(dir); }
+        }
+
+        // 4=network, 5=signature, 6=disk/launch (distinct so automation can tell the causes apart)
+        internal static int ExitCodeFor(FailureKind kind)
+        {
+            return kind == FailureKind.Network || kind == FailureKind.NoRelease ? 4 :
+                   kind == FailureKind.Signature ? 5 : 6;
         }
 
         static string DetectLanguage()
