@@ -103,14 +103,9 @@ namespace FendeVo.WebSetup
             get
             {
                 string o = Environment.GetEnvironmentVariable("TALDAVIK_UPDATE_URL");
-                Uri u;
-                if (!string.IsNullOrWhiteSpace(o) && Uri.TryCreate(o, UriKind.Absolute, out u))
-                {
-                    // The override is accepted over HTTPS, or over any scheme on a loopback host.
-                    // Otherwise the built-in address is used.
-                    if (u.Scheme == Uri.UriSchemeHttps || u.IsLoopback) return o;
-                }
-                return ManifestUrl;
+                // The override is accepted on the same terms as a download address: over HTTPS,
+                // or over HTTP on a loopback host. Otherwise the built-in address is used.
+                return IsAllowedUrl(o) ? o : ManifestUrl;
             }
         }
 
@@ -327,10 +322,9 @@ namespace FendeVo.WebSetup
                         {
                             ct.ThrowIfCancellationRequested();
                             transferred += n;
-                            // The stream is cut off once it runs 1 MiB past the announced size or
-                            // past the global cap. For a 100,000,000-byte release that is
-                            // 101,048,576 bytes.
-                            if (transferred > MaxSize || transferred > r.Size + 1048576)
+                            // The stream is cut off as soon as it runs past the announced size or
+                            // past the global cap.
+                            if (transferred > MaxSize || transferred > r.Size)
                                 throw new SetupFailure(FailureKind.Signature, "file larger than announced", null);
                             fs.Write(buf, 0, n);
                             if (progress != null) progress(transferred, total);
