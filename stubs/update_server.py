@@ -8,19 +8,17 @@ signature are taken as given. It cannot sign with Taldavik's keys and does not p
 --set KEY=VALUE replaces one manifest field, for trying the program's release checks.
 The query string is ignored. Prints the port it listens on, then serves until killed.
 
-Usage: update_server.py FILE VERSION SIGNATURE [--port N] [--set KEY=VALUE ...]
+Usage: update_server.py FILE VERSION SIGNATURE [--set KEY=VALUE ...]
 """
 import argparse
 import hashlib
 import http.server
 import json
-import sys
 
 parser = argparse.ArgumentParser()
 parser.add_argument("file")
 parser.add_argument("version")
 parser.add_argument("signature")
-parser.add_argument("--port", type=int, default=0)
 parser.add_argument("--set", action="append", default=[], metavar="KEY=VALUE")
 args = parser.parse_args()
 
@@ -50,6 +48,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
         pass
 
 
-server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
+server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Handler)
 print(server.server_port, flush=True)
 server.serve_forever()
