@@ -142,30 +142,31 @@ namespace FendeVo.WebSetup
                 // A fresh request is built on every attempt, because a request that has already
                 // failed cannot be sent again.
                 HttpWebRequest req = NewRequest(u, timeoutMs);
-                // Abort the request as soon as the token fires
-                using (CancellationTokenRegistration reg = ct.Register(() => { try { req.Abort(); } catch { } }))
+                // Abort the request as soon as the token fires. On success the registration is kept,
+                // so a cancel also aborts a read of the response body that has stalled.
+                CancellationTokenRegistration reg = ct.Register(() => { try { req.Abort(); } catch { } });
+                try { return (HttpWebResponse)req.GetResponse(); }
+                catch (WebException ex)
                 {
-                    try { return (HttpWebResponse)req.GetResponse(); }
-                    catch (WebException ex)
+                    // A failed request has no body to read, so its registration is released here
+                    reg.Dispose();
+                    // The protocol fallback runs at most once per process and only on the
+                    // first attempt of a call. After the switch the request is rebuilt and
+                    // retried a single time, and any later TLS failure is rethrown.
+                    if (attempt == 0 && !_tlsFallbackUsed && !ct.IsCancellationRequested &&
+                        ex.Status == WebExceptionStatus.SecureChannelFailure)
                     {
-                        // The protocol fallback runs at most once per process and only on the
-                        // first attempt of a call. After the switch the request is rebuilt and
-                        // retried a single time, and any later TLS failure is rethrown.
-                        if (attempt == 0 && !_tlsFallbackUsed && !ct.IsCancellationRequested &&
-                            ex.Status == WebExceptionStatus.SecureChannelFailure)
-                        {
-                            _tlsFallbackUsed = true;
-                            bool restored = false;
-                            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault; restored = true; }
-                            catch { }
-                            // If the protocol cannot be reset, retrying would fail the same way,
-                            // so the original exception is rethrown.
-                            if (!restored) throw;
-                            attempt++;
-                            continue;
-                        }
-                        throw;
+                        _tlsFallbackUsed = true;
+                        bool restored = false;
+                        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault; restored = true; }
+                        catch { }
+                        // If the protocol cannot be reset, retrying would fail the same way,
+                        // so the original exception is rethrown.
+                        if (!restored) throw;
+                        attempt++;
+                        continue;
                     }
+                    throw;
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -225,9 +226,9 @@ namespace FendeVo.WebSetup.Tests
             Assert.Equal(Engine.PageUrl + Environment.NewLine, File.ReadAllText(log));
         }
 
-        // Runs the window as Main does, closes it once it shows Retry (or at once, while it works),
-        // and returns its ExitCode, status and link
-        static Tuple<int, string, string> RunWindow(string updateUrl, bool closeWhileWorking = false)
+        // Runs the window as Main does, closes it once it shows Retry (or, while it works, once
+        // closeWhen says so), and returns its ExitCode, status and link
+        static Tuple<int, string, string> RunWindow(string updateUrl, Func<bool> closeWhen = null)
         {
             Environment.SetEnvironmentVariable("TALDAVIK_UPDATE_URL", updateUrl);
             Program.Lang = "en";
@@ -241,7 +242,7 @@ namespace FendeVo.WebSetup.Tests
                     System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
                     timer.Tick += (s, e) =>
                     {
-                        if (!closeWhileWorking && f.Controls.OfType<Button>().Single().Text != "Retry" && DateTime.UtcNow < deadline) return;
+                        if (!(closeWhen != null && closeWhen()) && f.Controls.OfType<Button>().Single().Text != "Retry" && DateTime.UtcNow < deadline) return;
                         timer.Stop();
                         status = f.Controls.OfType<Label>().First(c => !(c is LinkLabel)).Text;
                         link = f.Controls.OfType<LinkLabel>().Single().Text;
@@ -278,10 +279,32 @@ namespace FendeVo.WebSetup.Tests
             // A server that takes the request and never answers: closing the window cancels the fetch
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
-            var cancelled = RunWindow("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/manifest.json", true);
+            var cancelled = RunWindow("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/manifest.json", () => true);
             silent.Stop();
             Assert.Equal(2, cancelled.Item1);
             Assert.Equal("Checking for the latest version...", cancelled.Item2);
+
+            // A server that sends the headers and then stalls the body: closing the window cancels
+            // the read at once, not after the 60-second read timeout
+            TcpListener stalling = new TcpListener(IPAddress.Loopback, 0);
+            stalling.Start();
+            ManualResetEvent headersSent = new ManualResetEvent(false);
+            new Thread(() =>
+            {
+                using (TcpClient c = stalling.AcceptTcpClient())
+                {
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n");
+                    c.GetStream().Write(head, 0, head.Length);
+                    Thread.Sleep(500);
+                    headersSent.Set();
+                    try { while (c.GetStream().Read(head, 0, head.Length) > 0) { } } catch (IOException) { }
+                }
+            }) { IsBackground = true }.Start();
+            Stopwatch watch = Stopwatch.StartNew();
+            var stalled = RunWindow("http://127.0.0.1:" + ((IPEndPoint)stalling.LocalEndpoint).Port + "/manifest.json", () => headersSent.WaitOne(0));
+            stalling.Stop();
+            Assert.Equal(2, stalled.Item1);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "the cancel took " + watch.Elapsed);
         }
     }
 }
