@@ -67,8 +67,6 @@ namespace FendeVo.WebSetup
         public static readonly Version MinimumVersion = new Version(2, 0, 1);
         const long MaxSize = 1024L * 1024 * 1024;
 
-        const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
         // One-way switch: after a secure channel failure, fall back to the system
         // default protocols once for the whole run
         static bool _tlsFallbackUsed;
@@ -91,7 +89,7 @@ namespace FendeVo.WebSetup
             try
             {
                 if (Environment.OSVersion.Version.Build >= 22000)
-                    ServicePointManager.SecurityProtocol |= Tls13;
+                    ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
             }
             catch { }
         }
