@@ -755,7 +755,7 @@ namespace FendeVo.WebSetup
                         T("FendeVo cần Windows 10 hoặc Windows 11 bản 64-bit.\n\nMở trang taldavik.example/office để xem hướng dẫn?",
                           "FendeVo needs 64-bit Windows 10 or Windows 11.\n\nOpen taldavik.example/office for more information?"),
                         "FendeVo", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                    Engine.OpenUrl("https://taldavik.example/office/");
+                    Engine.OpenUrl(Engine.PageUrl);
                 return 3;
             }
 
